@@ -6,7 +6,7 @@ using UnityEngine;
 /// Advantage-style dynamic Semi-Auto / Auto Action Bar (Shotgun Pump Action).
 /// Supports complete physical and thumbstick-controlled state switching between "Locked" and "Racking" (Pump Action) states.
 /// </summary>
-public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
+public partial class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 {
 	/// <summary>
 	/// Verbose debug logging toggle for runtime console traces.
@@ -84,9 +84,22 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 	[Tooltip("Sound played when the player tries to pump while the hammer is cocked without holding action release.")]
 	public AudioEvent AudEvent_SlideLockedRattle;
 
+	/// <summary>
+	/// Handle position along the weapon's Z axis, from ForeHandlePoint_Forward to ForeHandlePoint_Rear;
+	/// it persists between updates, so a released handle stays where it was let go or springs
+	/// back from there.
+	/// </summary>
 	private float m_curWeaponZ;
 	private float m_grabOffsetZ = 0f;
+	/// <summary>
+	/// Latches after one locked rattle so the sound plays once per pull instead of every
+	/// update.
+	/// </summary>
 	private bool m_hasRattledLocked = false;
+	/// <summary>
+	/// Position class from the previous update, compared with the new class so transition
+	/// sounds fire only on a change.
+	/// </summary>
 	private ForeHandlePos m_lastPos = ForeHandlePos.Forward;
 
 	public override void Awake()
@@ -101,6 +114,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		if (Weapon != null)
 		{
 			// Initialize state based on mode
+			// Locked mode tells the bolt the handle is not engaged; any other mode starts engaged
+			// at zero travel.
 			if (Mode == ForeHandleMode.Locked && ForeHandlePoint_Locked != null)
 			{
 				m_curWeaponZ = GetWeaponPointZ(ForeHandlePoint_Locked);
@@ -125,6 +140,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 			}
 		}
 
+		// Seeding m_lastPos here keeps the first update from treating the starting position as
+		// a fresh arrival and playing a forward sound.
 		m_lastPos = Pos;
 	}
 
@@ -276,6 +293,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		float minZ = Mathf.Min(lockedZ, rearZ);
 		float maxZ = Mathf.Max(lockedZ, rearZ);
 
+		// Uses Pos from the previous update, so the lock applies only once the handle has been
+		// classed as Forward.
 		bool slideIsLocked = LockSlideWhenCocked && Weapon.IsHammerCocked && Pos == ForeHandlePos.Forward;
 		bool isReleased = false;
 
@@ -296,6 +315,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 					else
 					{
 						// Non-streamlined Mode: allow pulling down on the thumbstick (TouchpadAxes)
+						// Outside streamlined mode the press counts only if the touchpad axis
+						// points within 45 degrees of straight down.
 						if (m_hand.Input.TouchpadPressed && Vector2.Angle(Vector2.down, m_hand.Input.TouchpadAxes) < 45.0f)
 						{
 							isReleased = true;
@@ -343,6 +364,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 				{
 					m_hasRattledLocked = false;
 				}
+				// While locked the pull is ignored: travel stays at 0 however far back the
+				// hand goes.
 				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, lockedZ, Speed_Held * Time.deltaTime);
 			}
 			else
@@ -361,6 +384,7 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		else
 		{
 			m_hasRattledLocked = false;
+			// Without the spring a released handle keeps its last travel value.
 			if (HasReturnSpring)
 			{
 				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, lockedZ, ReturnSpringSpeed * Time.deltaTime);
@@ -370,6 +394,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		m_curWeaponZ = Mathf.Clamp(m_curWeaponZ, minZ, maxZ);
 		SetHandlePositionZ(m_curWeaponZ);
 
+		// InverseLerp rescales and clamps to 0–1; for example lockedZ 0.2, rearZ 0.0 and
+		// a handle at z 0.05 gives 0.75.
 		float t = Mathf.InverseLerp(lockedZ, rearZ, m_curWeaponZ);
 
 		if (Weapon.Bolt != null)
@@ -378,6 +404,7 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		}
 
 		ForeHandlePos newPos;
+		// Examples: 0.03 is Forward, 0.5 is TweenZone, 0.97 is Rear.
 		if (t < 0.05f)
 		{
 			newPos = ForeHandlePos.Forward;
@@ -391,6 +418,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 			newPos = ForeHandlePos.TweenZone;
 		}
 
+		// Branch order matters: a jump straight from Forward to Rear in one update
+		// plays HandleBack and skips the unlock sound.
 		if (newPos == ForeHandlePos.Rear && m_lastPos != ForeHandlePos.Rear)
 		{
 			Weapon.PlayAudioEvent(FirearmAudioEventType.HandleBack, 1f);
@@ -417,6 +446,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		}
 		else if (m_lastPos == ForeHandlePos.Forward && newPos == ForeHandlePos.TweenZone)
 		{
+			// Only the step from Forward into TweenZone plays the optional unlock sound; the return
+			// to Forward is handled by the HandleForward branch above.
 			if (AudEvent_UnlockBattery != null)
 			{
 				Weapon.PlayAudioAsHandling(AudEvent_UnlockBattery, transform.position);

@@ -5,7 +5,6 @@
  * set's shot and magazine sounds, tail and loudness settings, and assigns the clone back.
  * m_lastAudioClipSet holds the clone last assigned, so each swap is handled once.
  */
-using BepInEx;
 using FistVR;
 using UnityEngine;
 

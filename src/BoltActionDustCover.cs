@@ -4,7 +4,6 @@
  * toggles it while the handle is down. Open and Close set the target angle and swing speed and
  * play a sound. FVRUpdate then moves the angle toward the target each frame.
  */
-using BepInEx;
 using FistVR;
 using UnityEngine;
 
