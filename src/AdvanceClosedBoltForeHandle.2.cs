@@ -229,10 +229,8 @@ public partial class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 		{
 			// Switch back to Locked (Semi-Auto) Mode
 			Mode = ForeHandleMode.Locked;
+			// The handle stays where it is; UpdateLockedMode moves it to the locked point at ModeSwitchSpeed.
 			Pos = ForeHandlePos.Locked;
-			float lockedTargetZ = GetWeaponPointZ(ForeHandlePoint_Locked);
-			m_curWeaponZ = lockedTargetZ;
-			SetHandlePositionZ(lockedTargetZ);
 
 			if (Weapon.Bolt != null)
 			{
