@@ -8,6 +8,7 @@ public class AudioConsistencyEnforcer : MonoBehaviour
     // Private variables
     private FistVR.FVRFireArm _firearm;
     private FistVR.FVRFirearmAudioSet _lastAudioClipSet;
+    private bool _ownsBaseProfile;
 
     void Awake()
     {
@@ -18,6 +19,7 @@ public class AudioConsistencyEnforcer : MonoBehaviour
             _lastAudioClipSet = _firearm.AudioClipSet;
             
             BaseHandlingAudioProfile = ScriptableObject.CreateInstance<FistVR.FVRFirearmAudioSet>();
+            _ownsBaseProfile = true;
             SaveBaseHandlingAudio(_lastAudioClipSet);
         }
         else
@@ -38,12 +40,20 @@ public class AudioConsistencyEnforcer : MonoBehaviour
             return;
         }
 
+        // Without a baseline from Awake or the inspector there is nothing to enforce
+        if (BaseHandlingAudioProfile == null) return;
+
         if (currentClipSet != _lastAudioClipSet)
         {
             _lastAudioClipSet = currentClipSet;
         }
 
         EnforceHandlingSounds(currentClipSet);
+    }
+
+    void OnDestroy()
+    {
+        if (_ownsBaseProfile) Destroy(BaseHandlingAudioProfile);
     }
 
     private void SaveBaseHandlingAudio(FistVR.FVRFirearmAudioSet source)

@@ -24,6 +24,12 @@ using UnityEngine;
         /// The set last seen or assigned, compared by reference and not by content.
         /// </summary>
         private FVRFirearmAudioSet m_lastAudioClipSet;
+        /// <summary>
+        /// The clone last assigned to the weapon, and whether Awake cloned the baseline; both are
+        /// destroyed when no longer used.
+        /// </summary>
+        private FVRFirearmAudioSet m_enforcedClone;
+        private bool m_ownsBaseProfile;
         [Tooltip("Enables verbose console logging for debugging.")]
         public bool EnableDebugLogging = false;
 
@@ -36,6 +42,7 @@ using UnityEngine;
                 
                 // Clone the factory set into the baseline vault so its handling sounds can be reused later
                 BaseHandlingAudioProfile = Instantiate(m_lastAudioClipSet);
+                m_ownsBaseProfile = true;
                 // The clone replaces whatever was assigned in the inspector, and the suffix sets
                 // it apart from the weapon's own set.
                 BaseHandlingAudioProfile.name = gameObject.name + "_BaseAudioVault";
@@ -48,7 +55,7 @@ using UnityEngine;
             else
             {
                 // On this path m_firearm may be null or the set missing, and LateUpdate then
-                // returns early.
+                // returns early unless a baseline was assigned in the inspector.
                 Debug.LogError("[AudioConsistencyEnforcer] Fatal: No FVRFireArm or AudioClipSet found on the object!");
             }
         }
@@ -58,7 +65,7 @@ using UnityEngine;
             if (m_firearm == null) return;
 
             FVRFirearmAudioSet currentAudio = m_firearm.AudioClipSet;
-            if (currentAudio == null) return;
+            if (currentAudio == null || BaseHandlingAudioProfile == null) return;
 
             // If the game swaps the audio set (e.g., attaching a suppressor), build a new clone and enforce ownership
             if (currentAudio != m_lastAudioClipSet)
@@ -66,8 +73,10 @@ using UnityEngine;
                 // Clone the newly applied variant set
                 FVRFirearmAudioSet enforcedSet = CreateEnforcedClone(currentAudio);
                 
-                // Assign the enforced clone back to the weapon
+                // Assign the enforced clone back to the weapon; the clone it replaces is no longer used
                 m_firearm.AudioClipSet = enforcedSet;
+                if (m_enforcedClone != null) Destroy(m_enforcedClone);
+                m_enforcedClone = enforcedSet;
                 // Storing the enforced clone rather than currentAudio makes the next frame's
                 // comparison equal, so nothing is cloned again until the game assigns another set.
                 m_lastAudioClipSet = enforcedSet; 
@@ -77,6 +86,12 @@ using UnityEngine;
                     Debug.Log("[AudioConsistencyEnforcer] Detected new audio set. Cloned and enforced mechanical handling sounds on: " + currentAudio.name);
                 }
             }
+        }
+
+        public void OnDestroy()
+        {
+            if (m_enforcedClone != null) Destroy(m_enforcedClone);
+            if (m_ownsBaseProfile) Destroy(BaseHandlingAudioProfile);
         }
 
         private FVRFirearmAudioSet CreateEnforcedClone(FVRFirearmAudioSet source)

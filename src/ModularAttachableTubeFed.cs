@@ -42,6 +42,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
     // Cached original values to restore if components are removed
     private bool m_originalHasTrigger;
     private bool m_originalHasSafety;
+    private bool m_originalHasActiveShoulderStock;
     private float m_originalTriggerBreakThreshold;
     private float m_originalTriggerResetThreshold;
     private FireArmRoundType m_originalRoundType;
@@ -150,6 +151,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
         // Cache original firearm properties to restore if needed
         m_originalHasTrigger = TubeFed.HasTrigger;
         m_originalHasSafety = TubeFed.HasSafety;
+        m_originalHasActiveShoulderStock = TubeFed.HasActiveShoulderStock;
         m_originalTriggerBreakThreshold = TubeFed.TriggerBreakThreshold;
         m_originalTriggerResetThreshold = TubeFed.TriggerResetThreshold;
         m_originalRoundType = TubeFed.RoundType;
@@ -350,7 +352,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
         Transform targetMagEject = null;
 
         Transform targetStock = DefaultStock;
-        bool targetHasStock = false;
+        bool targetHasStock = m_originalHasActiveShoulderStock && DefaultStock != null;
 
         Transform targetTrigger = DefaultTrigger;
         bool targetHasTrigger = m_originalHasTrigger && DefaultTrigger != null;

@@ -158,6 +158,9 @@ public class ModularTubeFedTests
     [Fact]
     public void RemovedParts_AreSeenOnTheNextUpdateAndTheDefaultsReturn()
     {
+        // The weapon's own fixed stock and stocked profile are defaults too.
+        m_tubeFed.HasActiveShoulderStock = true;
+        FVRFireArmRecoilProfile stocked = m_tubeFed.RecoilProfileStocked = ScriptableObject.CreateInstance<FVRFireArmRecoilProfile>();
         m_modular.AddPart(m_barrelPoint, Barrel());
         FirearmModificationAddon addon = Addon();
         m_modular.AddPart(m_addonPoint, addon.GetComponent<ModularWeaponPart>());
@@ -176,6 +179,9 @@ public class ModularTubeFedTests
         Assert.Equal(0.4f, m_tubeFed.MuzzlePos.position.z, 3);
         Assert.Equal(FireArmRoundType.a12g_Shotgun, m_tubeFed.Chamber.RoundType);
         Assert.Same(m_recoil, m_tubeFed.RecoilProfile);
+        Assert.Same(stocked, m_tubeFed.RecoilProfileStocked);
+        Assert.True(m_tubeFed.HasActiveShoulderStock);
+        Assert.True(m_tubeFed.UsesStockedRecoilProfile);
     }
 
     [Fact]
