@@ -211,18 +211,18 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 	{
 		if (Weapon == null) return;
 
-		float lockedZ = GetWeaponPointZ(ForeHandlePoint_Forward);
+		float forwardZ = GetWeaponPointZ(ForeHandlePoint_Forward);
 		float rearZ = GetWeaponPointZ(ForeHandlePoint_Rear);
 		float currentHandleZ = GetHandlePositionZ();
-		float t = Mathf.InverseLerp(lockedZ, rearZ, currentHandleZ);
+		float t = Mathf.InverseLerp(forwardZ, rearZ, currentHandleZ);
 
 		if (Mode == ForeHandleMode.Locked)
 		{
 			// Switch to Racking (Pump) Mode
 			Mode = ForeHandleMode.Racking;
 			Pos = ForeHandlePos.Forward;
-			m_curWeaponZ = lockedZ;
-			SetHandlePositionZ(lockedZ);
+			m_curWeaponZ = forwardZ;
+			SetHandlePositionZ(forwardZ);
 
 			if (Weapon.Bolt != null)
 			{
@@ -299,10 +299,10 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 
 	private void UpdateRackingMode()
 	{
-		float lockedZ = GetWeaponPointZ(ForeHandlePoint_Forward);
+		float forwardZ = GetWeaponPointZ(ForeHandlePoint_Forward);
 		float rearZ = GetWeaponPointZ(ForeHandlePoint_Rear);
-		float minZ = Mathf.Min(lockedZ, rearZ);
-		float maxZ = Mathf.Max(lockedZ, rearZ);
+		float minZ = Mathf.Min(forwardZ, rearZ);
+		float maxZ = Mathf.Max(forwardZ, rearZ);
 
 		// Uses Pos from the previous update, so the lock applies only once the handle has been
 		// classed as Forward.
@@ -349,12 +349,12 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 			Vector3 closest = GetClosestPointOnSegment(segStart, segEnd, m_hand.Input.Pos);
 			float grabZ = Weapon.transform.InverseTransformPoint(closest).z;
 
-			float pullDelta = (grabZ - lockedZ - m_grabOffsetZ) * TravelSensitivity;
-			float targetZ = lockedZ + pullDelta;
+			float pullDelta = (grabZ - forwardZ - m_grabOffsetZ) * TravelSensitivity;
+			float targetZ = forwardZ + pullDelta;
 
 			if (slideIsLocked && !isReleased)
 			{
-				float pullLength = Mathf.Abs(targetZ - lockedZ);
+				float pullLength = Mathf.Abs(targetZ - forwardZ);
 				if (pullLength > BatteryLockDistance)
 				{
 					if (!m_hasRattledLocked)
@@ -377,14 +377,14 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 				}
 				// While locked the pull is ignored: travel stays at 0 however far back the
 				// hand goes.
-				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, lockedZ, Speed_Held * Time.deltaTime);
+				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, forwardZ, Speed_Held * Time.deltaTime);
 			}
 			else
 			{
 				m_hasRattledLocked = false;
-				if (Pos == ForeHandlePos.Forward && Mathf.Abs(targetZ - lockedZ) < BatteryLockDistance)
+				if (Pos == ForeHandlePos.Forward && Mathf.Abs(targetZ - forwardZ) < BatteryLockDistance)
 				{
-					m_curWeaponZ = lockedZ;
+					m_curWeaponZ = forwardZ;
 				}
 				else
 				{
@@ -398,16 +398,16 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 			// Without the spring a released handle keeps its last travel value.
 			if (HasReturnSpring)
 			{
-				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, lockedZ, ReturnSpringSpeed * Time.deltaTime);
+				m_curWeaponZ = Mathf.MoveTowards(m_curWeaponZ, forwardZ, ReturnSpringSpeed * Time.deltaTime);
 			}
 		}
 
 		m_curWeaponZ = Mathf.Clamp(m_curWeaponZ, minZ, maxZ);
 		SetHandlePositionZ(m_curWeaponZ);
 
-		// InverseLerp rescales and clamps to 0–1; for example lockedZ 0.2, rearZ 0.0 and
+		// InverseLerp rescales and clamps to 0–1; for example forwardZ 0.2, rearZ 0.0 and
 		// a handle at z 0.05 gives 0.75.
-		float t = Mathf.InverseLerp(lockedZ, rearZ, m_curWeaponZ);
+		float t = Mathf.InverseLerp(forwardZ, rearZ, m_curWeaponZ);
 
 		if (Weapon.Bolt != null)
 		{
